@@ -104,6 +104,7 @@ namespace Tests
         [InlineData("<FirmwareArchive name='x'></FirmwareArchive>", "lacks the required 'format'")]
         [InlineData("<FirmwareArchive format='1.00'><FirmwareImage product='a1'><Block address='08002000'>0011</Block></FirmwareImage></FirmwareArchive>",
             "Expected 64 bytes in each block, but block at address 0x08002000 has 2 bytes.")]
+        [InlineData("<FirmwareArchive format='1.00'><FirmwareImage product='a1'><Block address='zz'></Block></FirmwareImage></FirmwareArchive>", "Invalid address \"zz\".")]
         public void badArchivesFailWithTheArchiveSentence(string xml, string cause)
         {
             Exception e = Assert.ThrowsAny<Exception>(() => FirmwareArchive.load(write(xml)));

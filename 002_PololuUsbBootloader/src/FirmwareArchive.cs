@@ -232,7 +232,7 @@ namespace Pololu.UsbBootloader
                                     }
                                     catch(Exception e)
                                     {
-                                        throw new Exception("Invalid product id \"" + xr.Value + "\".", e);
+                                        throw new Exception("Invalid address \"" + xr.Value + "\".", e);
                                     }
                                     break;
                                 default:
