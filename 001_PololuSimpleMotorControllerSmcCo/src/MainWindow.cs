@@ -32,7 +32,7 @@ namespace Pololu.SimpleMotorController.SmcConfigurationUtility
                 {
                     string versionDescription = "Device firmware version is too high (";
                     versionDescription += device.getFirmwareVersionString();
-                    versionDescription += ").";
+                    versionDescription += ").  ";
                     throw new Exception(versionDescription + "Please upgrade your " + title +
                         " to the latest version available at www.Pololu.com.");
                 }
@@ -609,18 +609,6 @@ namespace Pololu.SimpleMotorController.SmcConfigurationUtility
 
         private void exitToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            // Close() also raises FormClosing, which asks the same question again, so confirming
-            // here leads to a second prompt.
-            if (device != null && ApplyButton.Enabled)
-            {
-                if (!confirm("The settings you changed have not been applied to the device.\n"
-                    + "If you exit now, those changes will be lost.\n"
-                    + "Are you sure you want to exit?", "Exit Confirmation"))
-                {
-                    return;
-                }
-            }
-
             Close();
         }
 
@@ -1140,6 +1128,386 @@ namespace Pololu.SimpleMotorController.SmcConfigurationUtility
             }
 
             return c;
+        }
+
+        const string title = "Simple Motor Controller Configuration Utility";
+
+        Smc device;
+        volatile bool windowClosed;
+        SmcSettings cachedParameters;
+        List<ChannelSettingsControl> channelSettingsControls;
+        List<ErrorControl> errorControls;
+        ChannelWizard channelWizardForm;
+        ChannelWizard motorWizardForm = null;
+        Bitmap channelPanelImg;
+        bool suppressEnableApplyButton;
+        bool suppressMotorLimitEvents;
+        bool updatingDeviceList;
+
+        delegate void InvokeDelegate();
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            Text = title;
+            channelSettingsControls = new List<ChannelSettingsControl> { rc1Settings, rc2Settings, analog1Settings, analog2Settings };
+            channelListBox.SelectedIndex = 0;
+            channelPanelImg = new Bitmap(channelPanel.Width, channelPanel.Height);
+            deviceList.Items.Add("Not connected");
+            deviceList.SelectedIndex = 0;
+        }
+
+        private void MainWindow_Shown(object sender, EventArgs e)
+        {
+            new Thread(backgroundUpdateDeviceList) { IsBackground = true }.Start();
+            new Thread(backgroundUpdateStatus) { IsBackground = true }.Start();
+        }
+
+        ushort currentProductId
+        {
+            get
+            {
+                if (device != null) return device.productId;
+                return deviceList.Items.Count > 1 ? ((DeviceListItem)deviceList.Items[1]).productId : (ushort)0;
+            }
+        }
+
+        SmcInputMode inputMode
+        {
+            get { return inputModeAnalog.Checked ? SmcInputMode.analog : inputModeRc.Checked ? SmcInputMode.rcPwm : SmcInputMode.serial; }
+        }
+
+        SmcMixingMode mixingMode
+        {
+            get { return mixingModeLeft.Checked ? SmcMixingMode.mixedLeftStick : mixingModeRight.Checked ? SmcMixingMode.mixedRightStick : SmcMixingMode.independent; }
+        }
+
+        bool standardUnitsInStatusTab { get { return standardUnitsCheckBox.Checked; } }
+
+        /// <summary>
+        /// The limit status bits of the channels that the device uses as kill switches.
+        /// </summary>
+        SmcLimitStatus killSwitchMask
+        {
+            get
+            {
+                SmcLimitStatus mask = SmcLimitStatus.none;
+                foreach (ChannelSettingsControl c in channelSettingsControls)
+                {
+                    if (SmcChannelUtil.getChannelSettings(cachedParameters, c.channel).alternateUse == SmcChannelAlternateUse.KillSwitch)
+                        mask |= SmcChannelUtil.limitStatusBit(c.channel);
+                }
+                return mask;
+            }
+        }
+
+        /// <summary>
+        /// Refreshes the device list, keeping the selected controller, and disconnects when the
+        /// connected controller is gone.
+        /// </summary>
+        void OnDeviceChange()
+        {
+            try
+            {
+                List<DeviceListItem> list = Smc.getConnectedDevices();
+                bool same = list.Count == deviceList.Items.Count - 1;
+                for (int i = 0; same && i < list.Count; i++)
+                    same = list[i].serialNumber == ((DeviceListItem)deviceList.Items[i + 1]).serialNumber;
+                if (same) return;
+
+                string selected = deviceList.SelectedIndex > 0 ? ((DeviceListItem)deviceList.SelectedItem).serialNumber : null;
+                updatingDeviceList = true;
+                deviceList.Items.Clear();
+                deviceList.Items.Add("Not connected");
+                int index = 0;
+                foreach (DeviceListItem item in list)
+                {
+                    deviceList.Items.Add(item);
+                    if (item.serialNumber == selected) index = deviceList.Items.Count - 1;
+                }
+                deviceList.SelectedIndex = index;
+                updatingDeviceList = false;
+
+                if (index == 0 && device != null)
+                {
+                    disconnect();
+                    updateFormFromDeviceAndRegistry();
+                }
+            }
+            catch (Exception ex)
+            {
+                updatingDeviceList = false;
+                displayException(ex, "There was an error updating the device list.");
+            }
+        }
+
+        private void deviceList_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (updatingDeviceList) return;
+            if (deviceList.SelectedIndex <= 0)
+            {
+                if (device == null) return;
+                disconnect();
+            }
+            else
+            {
+                connectToDevice(deviceList.SelectedIndex - 1);
+            }
+
+            try
+            {
+                updateFormFromDeviceAndRegistry();
+                selectAppropriateChannel();
+            }
+            catch (Exception ex)
+            {
+                disconnect();
+                updateFormFromDeviceAndRegistry();
+                displayException(ex, "There was an error reading the settings from the device.");
+            }
+        }
+
+        void disconnect()
+        {
+            if (device != null) device.Dispose();
+            device = null;
+        }
+
+        /// <summary>
+        /// Fills the form from the connected device's settings; with no device it selects the
+        /// list's first entry and disables Apply.
+        /// </summary>
+        void updateFormFromDeviceAndRegistry()
+        {
+            if (device == null)
+            {
+                updatingDeviceList = true;
+                deviceList.SelectedIndex = 0;
+                updatingDeviceList = false;
+            }
+            else
+            {
+                cachedParameters = device.getSmcSettings();
+                setSmcSettings(cachedParameters);
+            }
+            ApplyButton.Enabled = false;
+        }
+
+        void EnableApplyButton(object sender, EventArgs e)
+        {
+            if (!suppressEnableApplyButton && device != null)
+                ApplyButton.Enabled = true;
+        }
+
+        private void ApplyButton_Click(object sender, EventArgs e)
+        {
+            applySettings();
+        }
+
+        bool applySettings()
+        {
+            try
+            {
+                SmcSettings settings = getSmcSettings();
+                List<string> warnings = new List<string>();
+                Smc.fixSettings(settings, warnings, currentProductId);
+                displaySettingWarnings(warnings, "There were problems with the settings:", "They were changed as described before being applied.");
+                device.setSmcSettings(settings);
+                updateFormFromDeviceAndRegistry();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                displayException(ex, "There was an error applying the settings.");
+                return false;
+            }
+        }
+
+        private void stopMotorButton_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                device.stop();
+                manualSpeedBar.Value = 0;
+            }
+            catch (Exception ex)
+            {
+                displayException(ex, "There was an error stopping the motor.");
+            }
+        }
+
+        private void resumeButton_Click(object sender, EventArgs e)
+        {
+            try
+            {
+                device.resume();
+            }
+            catch (Exception ex)
+            {
+                displayException(ex, "There was an error resuming the motor.");
+            }
+        }
+
+        private void manualSpeedBar_ValueChanged(object sender, EventArgs e)
+        {
+            if (device == null) return;
+            try
+            {
+                device.setSpeed((short)manualSpeedBar.Value);
+            }
+            catch (Exception ex)
+            {
+                displayException(ex, "There was an error setting the speed.");
+            }
+        }
+
+        private void channelListBox_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            for (int i = 0; i < channelSettingsControls.Count; i++)
+                channelSettingsControls[i].Visible = i == channelListBox.SelectedIndex;
+        }
+
+        private void modeChanged(object sender, EventArgs e)
+        {
+            foreach (ChannelSettingsControl c in channelSettingsControls)
+                c.setChannelSettings(c.getChannelSettings(), inputMode, mixingMode);
+            EnableApplyButton(sender, e);
+        }
+
+        private void forwardLimitChanged(object sender, EventArgs e)
+        {
+            if (!suppressMotorLimitEvents)
+                updateReverseLimitControls();
+            EnableApplyButton(sender, e);
+        }
+
+        private void motorAsymmetric_CheckedChanged(object sender, EventArgs e)
+        {
+            if (!suppressMotorLimitEvents)
+                updateReverseLimitControls();
+            EnableApplyButton(sender, e);
+        }
+
+        /// <summary>
+        /// Without asymmetric limits the reverse limits follow the forward ones and can't be edited.
+        /// </summary>
+        void updateReverseLimitControls()
+        {
+            bool asymmetric = motorAsymmetric.Checked;
+            maxSpeedReverse.Enabled = startingSpeedReverse.Enabled = maxAccelerationReverse.Enabled =
+                maxDecelerationReverse.Enabled = brakeDurationReverse.Enabled = asymmetric;
+            if (asymmetric) return;
+            maxSpeedReverse.Value = maxSpeedForward.Value;
+            startingSpeedReverse.Value = startingSpeedForward.Value;
+            maxAccelerationReverse.Value = maxAccelerationForward.Value;
+            maxDecelerationReverse.Value = maxDecelerationForward.Value;
+            brakeDurationReverse.Value = brakeDurationForward.Value;
+        }
+
+        private void channelSettings_Learn(object sender, EventArgs e)
+        {
+            ChannelSettingsControl control = (ChannelSettingsControl)sender;
+            channelWizardForm = new ChannelWizard(control.channel, inputMode, mixingMode, control.getChannelSettings());
+            DialogResult result = channelWizardForm.ShowDialog(this);
+            ChannelWizard wizard = channelWizardForm;
+            channelWizardForm = null;
+            wizard.Dispose();
+            if (result != DialogResult.OK) return;
+
+            control.setChannelSettings(wizard.newChannelSettings, inputMode, mixingMode);
+            EnableApplyButton(sender, e);
+            if (wizard.applyNewSettingsAndResume && applySettings())
+                resumeButton_Click(sender, e);
+        }
+
+        private void resetErrorCountsButton_Click(object sender, EventArgs e)
+        {
+            foreach (ErrorControl c in errorControls)
+                c.Count = 0;
+        }
+
+        /// <summary>
+        /// A speed out of 3200, as a percentage when the status tab shows standard units.
+        /// </summary>
+        string speedToString(short speed)
+        {
+            return standardUnitsInStatusTab ? Smc.speedToPercentString(speed) : speed.ToString();
+        }
+
+        string startingSpeedToString(ushort startingSpeed)
+        {
+            return speedToString((short)startingSpeed);
+        }
+
+        /// <summary>
+        /// Highlights a motor limit that is affecting the motor now.
+        /// </summary>
+        void setHighlight(Control control, bool limited)
+        {
+            if (limited)
+                highlightLimit(control);
+            else
+                hightlightOff(control);
+        }
+
+        internal static void highlightStoppingMotor(Control control)
+        {
+            control.BackColor = Color.FromArgb(255, 140, 140);
+        }
+
+        internal static void highlightLimit(Control control)
+        {
+            control.BackColor = Color.FromArgb(255, 200, 90);
+        }
+
+        internal static void highlightMinor(Control control)
+        {
+            control.BackColor = Color.FromArgb(255, 255, 150);
+        }
+
+        internal static void hightlightOff(Control control)
+        {
+            control.BackColor = Color.Transparent;
+        }
+
+        internal static void displayException(string broadErrorSentence)
+        {
+            displayException(new Exception(broadErrorSentence));
+        }
+
+        internal static void displayException(Exception exception, string broadErrorSentence)
+        {
+            displayException(new Exception(broadErrorSentence, exception));
+        }
+
+        /// <summary>
+        /// Shows the exception's message followed by those of its inner exceptions.
+        /// </summary>
+        internal static void displayException(Exception exception)
+        {
+            string message = "";
+            for (; exception != null; exception = exception.InnerException)
+                message += exception.Message + "  ";
+            MessageBox.Show(message.Trim(), title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        void warning(string message, string title)
+        {
+            MessageBox.Show(message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+
+        bool confirm(string message, string title)
+        {
+            return MessageBox.Show(message, title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+        }
+
+        void displaySettingWarnings(List<string> warnings, string header, string footer)
+        {
+            if (warnings.Count == 0) return;
+            string message = header + "\n";
+            foreach (string w in warnings)
+                message += "- " + w + "\n";
+            warning(message + footer, "Settings warning");
         }
     }
 }
