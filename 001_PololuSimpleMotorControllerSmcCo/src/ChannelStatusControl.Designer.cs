@@ -39,7 +39,6 @@ namespace Pololu.SimpleMotorController.SmcConfigurationUtility
             statusLabel.BackColor = System.Drawing.Color.Transparent;
             statusLabel.Location = new System.Drawing.Point(212, 3);
             statusLabel.Margin = new System.Windows.Forms.Padding(15, 0, 15, 0);
-            statusLabel.MaximumSize = new System.Drawing.Size(0, 13);
             statusLabel.Name = "statusLabel";
             statusLabel.Padding = new System.Windows.Forms.Padding(6, 0, 6, 0);
             statusLabel.Size = new System.Drawing.Size(42, 13);

@@ -110,7 +110,7 @@ namespace Pololu.SimpleMotorController.SmcConfigurationUtility
         /// <summary>
         /// Mono takes a number box's text only after typing in it; this takes pasted text too.
         /// </summary>
-        class NumberBox : NumericUpDown
+        internal class NumberBox : NumericUpDown
         {
             protected override void OnTextBoxTextChanged(object source, System.EventArgs e)
             {

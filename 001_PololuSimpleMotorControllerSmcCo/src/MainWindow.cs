@@ -1407,17 +1407,17 @@ namespace Pololu.SimpleMotorController.SmcConfigurationUtility
         private void channelSettings_Learn(object sender, EventArgs e)
         {
             ChannelSettingsControl control = (ChannelSettingsControl)sender;
-            channelWizardForm = new ChannelWizard(control.channel, inputMode, mixingMode, control.getChannelSettings());
-            DialogResult result = channelWizardForm.ShowDialog(this);
-            ChannelWizard wizard = channelWizardForm;
-            channelWizardForm = null;
-            wizard.Dispose();
-            if (result != DialogResult.OK) return;
+            using (ChannelWizard wizard = channelWizardForm = new ChannelWizard(control.channel, inputMode, mixingMode, control.getChannelSettings()))
+            {
+                DialogResult result = wizard.ShowDialog(this);
+                channelWizardForm = null;
+                if (result != DialogResult.OK) return;
 
-            control.setChannelSettings(wizard.newChannelSettings, inputMode, mixingMode);
-            EnableApplyButton(sender, e);
-            if (wizard.applyNewSettingsAndResume && applySettings())
-                resumeButton_Click(sender, e);
+                control.setChannelSettings(wizard.newChannelSettings, inputMode, mixingMode);
+                EnableApplyButton(sender, e);
+                if (wizard.applyNewSettingsAndResume && applySettings())
+                    resumeButton_Click(sender, e);
+            }
         }
 
         private void resetErrorCountsButton_Click(object sender, EventArgs e)

@@ -87,7 +87,7 @@ namespace Pololu.UsbBootloader
         {
             try
             {
-                if (statusLabel.InvokeRequired)
+                if (this.InvokeRequired)
                     this.Invoke(new SetStatusTextCallback(setStatusText), new object[] { text });
                 else
                 {
@@ -105,7 +105,7 @@ namespace Pololu.UsbBootloader
             {
                 // Reached from the upload thread through the callbacks; the label and progress bar
                 // share the form's UI thread.
-                if (statusLabel.InvokeRequired)
+                if (this.InvokeRequired)
                     this.Invoke(new SetProgressCallback(setProgress), new object[] { progress, maxProgress });
                 else
                 {
