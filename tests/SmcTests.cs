@@ -14,6 +14,7 @@ namespace Tests
         public SmcTests()
         {
             StandInBus.powerUp();
+            Environment.SetEnvironmentVariable("SMC_STANDIN_FILE", null);
             smc = new Smc(Smc.getConnectedDevices()[0]);
         }
 
