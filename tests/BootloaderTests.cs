@@ -69,11 +69,11 @@ namespace Tests
         [Fact]
         public void badHexLinesAreNamed()
         {
-            Assert.Equal("Line 1: Invalid checksum: the bytes on the line add up to 01",
+            Assert.Equal("Line 2: Invalid checksum: the bytes on the line add up to 01",
                 Assert.Throws<LineException>(() => FirmwareImage.loadFromHex(write(":00000001FF\n:0420000001020304D3\n"))).Message);
-            Assert.StartsWith("Line 0: Invalid line length.",
+            Assert.StartsWith("Line 1: Invalid line length.",
                 Assert.Throws<LineException>(() => FirmwareImage.loadFromHex(write(":0520000001020304D1\n"))).Message);
-            Assert.StartsWith("Line 0: Unexpected record type 2",
+            Assert.StartsWith("Line 1: Unexpected record type 2",
                 Assert.Throws<LineException>(() => FirmwareImage.loadFromHex(write(":020000021000EC\n"))).Message);
         }
 

@@ -97,9 +97,9 @@ namespace Pololu.UsbBootloader
         {
             ushort extendedSegmentAddress = 0;
 
-            for (int k = 0; k < lines.Length; k++)
+            for (int k = 1; k <= lines.Length; k++)
             {
-                string line = lines[k];
+                string line = lines[k - 1];
                 if (line[0] != ':') throw new LineException(k, "Line does not start with a colon (:)");
 
                 List<byte> bytes = new List<byte>();
