@@ -57,11 +57,12 @@ namespace Tests
         public void hexFileBecomesNonBlankBlocksAtTheirAddresses()
         {
             // Data at 0x08002000 through an extended linear address, and at 0x2082 in the
-            // secondary range, which lands in the same ROM at 0x08002082.
-            string hex = write(":020000040800F2\n:0420000001020304D2\n:020000040000FA\n:02208200AABBF7\n:00000001FF\n");
+            // secondary range, which lands in the same ROM at 0x08002082, and in the last block of
+            // flash, 0x0801FFC0.
+            string hex = write(":020000040800F2\n:0420000001020304D2\n:020000040000FA\n:02208200AABBF7\n:020000040801F1\n:01FFC00055EB\n:00000001FF\n");
             FirmwareImage image = FirmwareImage.loadFromHex(hex);
 
-            Assert.Equal(new uint[] { 0x8002000, 0x8002080 }, image.blocks.ConvertAll(b => b.address));
+            Assert.Equal(new uint[] { 0x8002000, 0x8002080, 0x801FFC0 }, image.blocks.ConvertAll(b => b.address));
             Assert.Equal(new byte[] { 1, 2, 3, 4, 0xFF }, new ArraySegment<byte>(image.blocks[0].data, 0, 5));
             Assert.Equal(new byte[] { 0xFF, 0xFF, 0xAA, 0xBB, 0xFF }, new ArraySegment<byte>(image.blocks[1].data, 0, 5));
         }
@@ -87,7 +88,10 @@ namespace Tests
             string path = Path.GetTempFileName();
             new FirmwareArchive("test", new List<FirmwareImage> { a, image(0xA2, 0x8003000) }).save(path);
 
-            FirmwareArchive loaded = FirmwareArchive.load(path);
+            FirmwareArchive loaded;
+            // Another program holding the file open for reading does not stop it loading.
+            using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                loaded = FirmwareArchive.load(path);
             Assert.Equal("test", loaded.name);
             Assert.Equal(2, loaded.images.Count);
             Assert.Equal(UploadType.DeviceSpecific, loaded.images[0].uploadType);
@@ -96,6 +100,7 @@ namespace Tests
             Assert.Equal(0xA2, loaded.images[1].productId);
             Assert.Equal(a.blocks[1].data, loaded.images[0].blocks[1].data);
             Assert.Equal(0x8003000u, loaded.images[1].blocks[0].address);
+            Assert.Equal((UploadType)0x1A, FirmwareImage.parseUploadType("0x1A"));
         }
 
         [Theory]

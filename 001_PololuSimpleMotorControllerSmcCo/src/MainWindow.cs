@@ -607,14 +607,28 @@ namespace Pololu.SimpleMotorController.SmcConfigurationUtility
             channelPanelImg.Dispose();
         }
 
+        // Set once Exit has asked, so FormClosing does not ask the same question again.
+        bool exitConfirmed;
+
         private void exitToolStripMenuItem_Click(object sender, EventArgs e)
         {
+            if (device != null && ApplyButton.Enabled)
+            {
+                if (!confirm("The settings you changed have not been applied to the device.\n"
+                    + "If you exit now, those changes will be lost.\n"
+                    + "Are you sure you want to exit?", "Exit Confirmation"))
+                {
+                    return;
+                }
+                exitConfirmed = true;
+            }
+
             Close();
         }
 
         private void MainWindow_FormClosing(object sender, FormClosingEventArgs e)
         {
-            if (device != null && ApplyButton.Enabled)
+            if (device != null && ApplyButton.Enabled && !exitConfirmed)
             {
                 if (!confirm("The settings you changed have not been applied to the device.\n"
                     + "If you exit now, those changes will be lost.\n"

@@ -92,7 +92,7 @@ namespace Pololu.UsbBootloader
 
         public static FirmwareArchive load(string filename)
         {
-            using (StreamReader sr = new StreamReader(File.Open(filename, FileMode.Open)))
+            using (StreamReader sr = new StreamReader(File.OpenRead(filename)))
                 return load(sr);
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
+using System.Globalization;
 
 namespace Pololu.UsbBootloader
 {
@@ -35,18 +36,19 @@ namespace Pololu.UsbBootloader
         public List<Block> blocks = new List<Block>();
 
         /// <summary>
-        /// Accepts the names "standard" and "devicespecific" in any case, or a number up to 65535,
-        /// which is cast to UploadType even if it has no named member.
+        /// Accepts the names "standard" and "devicespecific" in any case, or a number up to 65535
+        /// (hexadecimal after "0x"), which is cast to UploadType even if it has no named member.
         /// </summary>
         public static UploadType parseUploadType(string uploadType)
         {
+            NumberStyles style = uploadType.ToLower().StartsWith("0x") ? NumberStyles.HexNumber : NumberStyles.Integer;
             uploadType = uploadType.ToLower().Replace("0x", "");
             if (uploadType == "standard") return UploadType.Standard;
             else if (uploadType == "devicespecific") return UploadType.DeviceSpecific;
 
             try
             {
-                return (UploadType)UInt16.Parse(uploadType);
+                return (UploadType)UInt16.Parse(uploadType, style);
             }
             catch (Exception e)
             {
@@ -72,7 +74,7 @@ namespace Pololu.UsbBootloader
             readHexFileToArray(lines, rom);
 
             FirmwareImage image = new FirmwareImage();
-            for (uint a = primaryApplicationAddress; a < primaryFlashAddress + rom.Length; a += (uint)blockSize)
+            for (uint a = primaryApplicationAddress; a < primaryApplicationAddress + rom.Length; a += (uint)blockSize)
             {
                 byte[] data = new byte[blockSize];
                 bool allBytesBlank = true;
@@ -100,7 +102,7 @@ namespace Pololu.UsbBootloader
             for (int k = 1; k <= lines.Length; k++)
             {
                 string line = lines[k - 1];
-                if (line[0] != ':') throw new LineException(k, "Line does not start with a colon (:)");
+                if (line.Length == 0 || line[0] != ':') throw new LineException(k, "Line does not start with a colon (:)");
 
                 List<byte> bytes = new List<byte>();
 
@@ -187,7 +189,6 @@ namespace Pololu.UsbBootloader
                     case 5: // start linear address record
                         if (byteCount != 4 || address != 0)
                             throw new LineException(k, "If record type is 5, the byte count field should be 4 and the address field should be 0, e.g. :04000005080021E4EA");
-                        extendedSegmentAddress = (ushort)((((ushort)data[0]) << 8) + (ushort)data[1]);
                         break;
                     default:
                         throw new LineException(k, "Unexpected record type " + recordType);

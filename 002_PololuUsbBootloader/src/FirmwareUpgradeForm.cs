@@ -117,6 +117,7 @@ namespace Pololu.UsbBootloader
                         progressBar.Value = progress + 1;
                         progressBar.Value = progress;
                     }
+                    else progressBar.Value = progress;
                 }
             }
             catch { }
@@ -128,9 +129,10 @@ namespace Pololu.UsbBootloader
             // The list can change between selection and click, so the index is rechecked against
             // devices.
             if (deviceBox.SelectedIndex < 0 || deviceBox.SelectedIndex >= devices.Count) { displayException("Please select a device."); return; }
-            // Captured here on the UI thread; the worker thread uses this field, not the combo
-            // box.
+            // Captured here on the UI thread; the worker thread uses these fields, not the combo
+            // box and text box.
             deviceListItem = devices[deviceBox.SelectedIndex];
+            uploadFileName = fileTextbox.Text.Trim();
             if (MessageBox.Show("This will completely erase your device's existing firmware and\nsettings before attempting to upload the selected file.\nAre you sure you want to proceed?",
                 title, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.No) return;
             // Stops polling as well, so the device list is not rebuilt while an upload runs.
@@ -183,6 +185,7 @@ namespace Pololu.UsbBootloader
         private Thread uploadFileThread;
         private System.Windows.Forms.Timer timer;
         private DeviceListItem deviceListItem;
+        private string uploadFileName;
         void uploadFile()
         {
             try
@@ -191,7 +194,7 @@ namespace Pololu.UsbBootloader
                 callbacks.setProgress = setProgress;
                 callbacks.setStatus = setStatusText;
                 Bootloader.uploadFile(deviceListItem,
-                    fileTextbox.Text.Trim(), callbacks);
+                    uploadFileName, callbacks);
             }
             catch (Exception exception)
             {
