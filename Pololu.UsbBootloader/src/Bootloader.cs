@@ -9,7 +9,7 @@ namespace Pololu.UsbBootloader
     /// Wraps a USB device in bootloader mode. Callers must call initialize() before erase() or
     /// write(), and should confirm checkApplication() before restart().
     /// </summary>
-    public class  Bootloader : UsbDevice
+    public class Bootloader : UsbDevice
     {
         /// <summary>
         /// Interface GUID used to enumerate bootloaders through WinUSB; the HID fallback matches on
@@ -40,7 +40,7 @@ namespace Pololu.UsbBootloader
         /// <summary>
         /// Returns the flash block size that the bootloader supports.
         /// </summary>
-        public UInt16 blockSize { get { return 64; } }
+        public UInt16 blockSize { get { return FirmwareImage.blockSize; } }
 
         /// <summary>
         /// Uses UsbDevice.getDeviceList to find it, but will fall back to
@@ -56,7 +56,7 @@ namespace Pololu.UsbBootloader
             {
                 devices = UsbDevice.getDeviceList(deviceInterfaceGuid);
             }
-            catch (NotImplementedException ex)
+            catch (NotImplementedException)
             {
                 // WinUSB does not appear to be supported.
                 // Attempt to find device through HID.
@@ -225,8 +225,7 @@ namespace Pololu.UsbBootloader
             do
             {
                 tryEraseFlashPage(out error, out pagesLeft);
-                // error is cast from a byte, so 0 means Error.None.
-                if (error == 0)
+                if (error == Error.None)
                     return;
                 tries--;
             } while(tries > 0);

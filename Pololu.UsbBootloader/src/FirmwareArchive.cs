@@ -96,7 +96,7 @@ namespace Pololu.UsbBootloader
                 return load(sr);
         }
 
-        public static FirmwareArchive load(System.IO.StreamReader sr)
+        public static FirmwareArchive load(StreamReader sr)
         {
             try
             {

@@ -97,7 +97,7 @@ namespace Pololu.UsbBootloader
             string[] lines,
             byte[] rom)
         {
-            ushort extendedSegmentAddress = 0;
+            ushort extendedLinearAddress = 0;
 
             for (int k = 1; k <= lines.Length; k++)
             {
@@ -115,7 +115,7 @@ namespace Pololu.UsbBootloader
                 {
                     try
                     {
-                        bytes.Add(Byte.Parse(line.Substring(i, 2), System.Globalization.NumberStyles.HexNumber));
+                        bytes.Add(Byte.Parse(line.Substring(i, 2), NumberStyles.HexNumber));
                     }
                     catch (Exception e)
                     {
@@ -144,7 +144,7 @@ namespace Pololu.UsbBootloader
                     checksum += b;
 
                 if (checksum != 0)
-                    throw new LineException(k, "Invalid checksum: the bytes on the line add up to "+(checksum).ToString("x2"));
+                    throw new LineException(k, "Invalid checksum: the bytes on the line add up to "+checksum.ToString("x2"));
 
                 switch (recordType)
                 {
@@ -152,7 +152,7 @@ namespace Pololu.UsbBootloader
 
                         // The upper 16 bits come from the latest type-4 record; e.g. upper 0x0800
                         // and address 0x2000 give 0x08002000.
-                        uint fullAddress = address + (((uint)extendedSegmentAddress)<<16);
+                        uint fullAddress = address + (((uint)extendedLinearAddress)<<16);
                         if (fullAddress >= primaryApplicationAddress &&
                             fullAddress < primaryApplicationAddress + rom.Length)
                         {
@@ -184,7 +184,7 @@ namespace Pololu.UsbBootloader
                             throw new LineException(k, "If record type is 4, the byte count field should be 2 and the address field should be 0, e.g. :02000004xxxxyy");
                         // Type-4 data is the big-endian upper half of the address used by later
                         // data records.
-                        extendedSegmentAddress = (ushort)((((ushort)data[0])<<8) + (ushort)data[1]);
+                        extendedLinearAddress = (ushort)((data[0] << 8) + data[1]);
                         break;
                     case 5: // start linear address record
                         if (byteCount != 4 || address != 0)
