@@ -496,7 +496,7 @@ namespace Pololu.SimpleMotorController.SmcConfigurationUtility
             }
         }
 
-        void updateTemperatureDisplay(System.Windows.Forms.Label label, ushort temp, short targetSpeed,
+        void updateTemperatureDisplay(Label label, ushort temp, short targetSpeed,
             bool tempErrorActive, bool tempLimitActive)
         {
             // Update the background color of the temperature label to show the user
@@ -987,18 +987,16 @@ namespace Pololu.SimpleMotorController.SmcConfigurationUtility
             }
 
             SmcSettings settings;
+            try
             {
-                try
-                {
-                    // Settings are read from the form before the file dialog opens, so an invalid
-                    // form value stops the save early.
-                    settings = getSmcSettings();
-                }
-                catch (Exception ex)
-                {
-                    displayException(ex, "There was an error loading settings from the form.");
-                    return;
-                }
+                // Settings are read from the form before the file dialog opens, so an invalid
+                // form value stops the save early.
+                settings = getSmcSettings();
+            }
+            catch (Exception ex)
+            {
+                displayException(ex, "There was an error loading settings from the form.");
+                return;
             }
 
             if (saveSettingsFileDialog.ShowDialog() != DialogResult.OK)
@@ -1083,8 +1081,7 @@ namespace Pololu.SimpleMotorController.SmcConfigurationUtility
 
         private void cutToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            Control c = focusedControl();
-            var t = c as TextBoxBase;
+            var t = focusedControl() as TextBoxBase;
             if (t != null)
             {
                 t.Cut();
@@ -1093,8 +1090,7 @@ namespace Pololu.SimpleMotorController.SmcConfigurationUtility
 
         private void copyToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            Control c = focusedControl();
-            var t = c as TextBoxBase;
+            var t = focusedControl() as TextBoxBase;
             if (t != null)
             {
                 t.Copy();
@@ -1103,8 +1099,7 @@ namespace Pololu.SimpleMotorController.SmcConfigurationUtility
 
         private void pasteToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            Control c = focusedControl();
-            var t = c as TextBoxBase;
+            var t = focusedControl() as TextBoxBase;
             if (t != null)
             {
                 t.Paste();
